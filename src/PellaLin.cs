@@ -264,6 +264,7 @@ namespace PellaLin
 			element.SetAttributeValue("allowed", "true");
 			element.SetAttributeValue("description", "ZalvetraEnabler");
 			restrictionsCollection.Add(element);
+			modified = true;
 		}
 
 		private static void InstallZalvetraEnabler(string path)
@@ -451,6 +452,10 @@ namespace PellaLin
 				RemovePhpIndex(enablerExts, null);
 				if (webServer != null) {
 					InstallZalvetraEnabler(null);
+					if (webFile != null) {
+						string path = GetPath(webServer);
+						File.Copy(webFile, System.IO.Path.Combine(path, System.IO.Path.GetFileName(webFile)), true);
+					}
 				} else if (allWebServers) {
 					ConfigurationSection serversSection = config.GetSection("system.applicationHost/sites");
 					ConfigurationElementCollection serversCollection = serversSection.GetCollection();
@@ -475,9 +480,6 @@ namespace PellaLin
 							}
 						}
 					}
-				} else if (webServer != null && webFile != null) {
-					string path = GetPath(webServer);
-					File.Copy(webFile, System.IO.Path.Combine(path, System.IO.Path.GetFileName(webFile)), true);
 				}
 			}
 		}
@@ -521,6 +523,10 @@ namespace PellaLin
 			RemovePhpIndex(enablerExts, null);
 			if (webServer != null) {
 				RemoveZalvetraEnablerHandler();
+				if (webFile != null) {
+					string path = GetPath(webServer);
+					File.Delete(System.IO.Path.Combine(path, System.IO.Path.GetFileName(webFile)));
+				}
 			} else if (allWebServers) {
 				ConfigurationSection serversSection = config.GetSection("system.applicationHost/sites");
 				ConfigurationElementCollection serversCollection = serversSection.GetCollection();
@@ -549,9 +555,6 @@ namespace PellaLin
 						}
 					}
 				}
-			} else if (webServer != null && webFile != null) {
-				string path = GetPath(webServer);
-				File.Delete(System.IO.Path.Combine(path, System.IO.Path.GetFileName(webFile)));
 			}
 
 			// This scans every site, not only the one given with /s, so shared state stays while
@@ -732,6 +735,11 @@ namespace PellaLin
 			string ext = null;
 			string result = null;
 
+			// The checks below read args[i+1][0], so an empty argument is an argument error here.
+			if (Array.IndexOf(args, "") >= 0) {
+				ArgError();
+				return;
+			}
 			for (int i = 0; i < args.Length; i++) {
 				string arg = args[i];
 
@@ -745,9 +753,6 @@ namespace PellaLin
 							cmd = 1;
 							break;
 						case 'p': case 'P':
-							// The checks read args[i+1][0], so an empty string as the next
-							// argument throws IndexOutOfRangeException instead of reporting an
-							// argument error.
 							if (cmd != 0 || i+1 >= args.Length || args[i+1][0] == '/' || args[i+1][0] == '-') {
 								ArgError();
 								return;

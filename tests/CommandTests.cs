@@ -65,18 +65,23 @@ namespace PellaLin.Tests
 
 		[Theory]
 		[InlineData("ERROR: Directory 'missing' does not exist!", "/m", "media", "missing", "/s", "Shop")]
-		[InlineData("ERROR: Virtual server 'Nope' does not exist!", "/p", "Nope")]
+		[InlineData("ERROR: Virtual server 'Nope' does not exist!", "/i", "zalvetra_fcgi.dll", "/s", "Nope")]
+		[InlineData("ERROR: File 'missing.dll' does not exist!", "/i", "missing.dll", "/s", "Shop")]
+		[InlineData("ERROR: Configuration file 'missing.cfg' does not exist!", "/i", "zalvetra_fcgi.dll", "/c", "missing.cfg")]
+		[InlineData("ERROR: Wrong Arguments!", "/i", "zalvetra_fcgi.dll", "/s", "")]
 		[InlineData("ERROR: Wrong Arguments!", "/m", "inetpub", "inetpub")]
 		[InlineData("ERROR: Wrong Arguments!", "/l", "/p", "Shop")]
 		[InlineData("ERROR: Wrong Arguments!", "/q")]
 		public void ArgumentErrorsChangeNothing(string error, params string[] args)
 		{
 			using (Machine machine = new Machine()) {
+				File.WriteAllText(Path.Combine(machine.Windir, "zalvetra_fcgi.dll"), "");
 				string before = machine.AppHost().ToString();
 				string output = machine.Run(args);
 				Assert.StartsWith(error + "\n", output);
 				Assert.DoesNotContain("ok", output);
 				Assert.Equal(before, machine.AppHost().ToString());
+				Assert.False(Directory.Exists(Path.Combine(machine.Windir, "registry")));
 			}
 		}
 
